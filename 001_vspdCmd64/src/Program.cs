@@ -1,0 +1,253 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+
+namespace vspdCmd64
+{
+    internal class Program
+    {
+        private const int MAX_PORTNAME_LEN = 6;
+
+        [DllImport("vspdctl64.dll", EntryPoint = "CreatePair")]
+        public static extern bool CreatePair(string comName1, string comName2);
+
+        [DllImport("vspdctl64.dll", EntryPoint = "DeletePair")]
+        public static extern bool DeletePair(string comName);
+
+        [DllImport("vspdctl64.dll", EntryPoint = "DeleteAll")]
+        public static extern bool DeleteAll();
+
+        [DllImport("vspdctl64.dll", EntryPoint = "SetStrictBaudrateName")]
+        public static extern bool SetStrictBaudrateName(string comName, bool isStrictBaudrate);
+
+        [DllImport("vspdctl64.dll", EntryPoint = "SetStrictBaudrateHandle")]
+        public static extern bool SetStrictBaudrateHandle(IntPtr handle, bool isStrictBaudrate);
+
+        [DllImport("vspdctl64.dll", EntryPoint = "SetStrictBaudrate")]
+        public static extern bool SetStrictBaudrate(string comName, bool isStrictBaudrate);
+
+        [DllImport("vspdctl64.dll", EntryPoint = "SetBreak")]
+        public static extern bool SetBreak(string comName, bool isBreak);
+
+        [DllImport("vspdctl64.dll", EntryPoint = "QueryBus")]
+        public static extern bool QueryBus(IntPtr inBufferPtr, long inBufferSize, IntPtr outBufferPtr, long outBufferSize);
+
+        [DllImport("vspdctl64.dll", EntryPoint = "SetWiring")]
+        public static extern bool SetWiring(string comName, IntPtr bufferPtr, long bufferSize);
+
+        [DllImport("vspdctl64.dll", EntryPoint = "SetAccessList")]
+        public static extern bool SetAccessList(string comName, IntPtr bufferPtr, long bufferSize);
+
+        /// <summary>
+        /// Any exception from the native calls, including a missing vspdctl64.dll, is caught and
+        /// logged instead of crashing.
+        /// </summary>
+        private static void Main(string[] args)
+        {
+            try
+            {
+                // With no arguments, or an unknown command word, the program exits without logging
+                // anything.
+                if (args.Length < 1)
+                {
+                    return;
+                }
+                switch (args[0])
+                {
+                    case "createpair":
+                        // createpair needs both port names; with fewer, it exits without a log
+                        // entry.
+                        if (args.Length < 3)
+                        {
+                            return;
+                        }
+                        // Both names go to the driver as given; nothing here checks their form or
+                        // length.
+                        CreatePair(args[1], args[2]);
+                        // The success line is written whether or not CreatePair returned true; its
+                        // result is not checked.
+                        SaveRecord("##" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " success to create " + args[1] + "," + args[2] + "!" + Environment.NewLine);
+                        break;
+                    case "deleteall":
+                        // The result of DeleteAll is not checked and nothing is logged on this
+                        // path unless it throws.
+                        DeleteAll();
+                        break;
+                    case "querybus":
+                        {
+                            if (args.Length < 1)
+                            {
+                                return;
+                            }
+                            _VSBUS_QUERY_EX query = new _VSBUS_QUERY_EX();
+                            query.QueryType = 2uL;
+                            break;
+                        }
+                }
+            }
+            catch (Exception e)
+            {
+                // This entry has no trailing newline, so the next record appended to the same
+                // day's file continues on the same line.
+                SaveRecord("##" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " err:" + e);
+            }
+        }
+
+        /// <summary>
+        /// Appends content to a per-day file named yyyyMMdd.txt, so records from one calendar day
+        /// share a file. Null or empty content writes nothing, and any I/O failure is swallowed so
+        /// logging can never end the program.
+        /// </summary>
+        public static void SaveRecord(string content)
+        {
+            if (string.IsNullOrEmpty(content))
+            {
+                return;
+            }
+            FileStream fileStream = null;
+            StreamWriter streamWriter = null;
+            try
+            {
+                // ApplicationBase is joined with "log\\" by plain concatenation; if that folder
+                // does not exist the FileStream throws and the record is lost silently.
+                string path = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "log\\", $"{DateTime.Now:yyyyMMdd}.txt");
+                using (fileStream = new FileStream(path, FileMode.Append, FileAccess.Write))
+                {
+                    using (streamWriter = new StreamWriter(fileStream))
+                    {
+                        streamWriter.Write(content);
+                        streamWriter?.Close();
+                    }
+                    fileStream?.Close();
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        public struct _VSBUS_QUERY
+        {
+            private ulong Size;
+
+            private ulong QueryType;
+        }
+
+        public struct _PORT_INFORMATION
+        {
+            private ulong NextOffset;
+
+            private ulong NameOffset;
+
+            private ulong Instance;
+
+            private ulong ConnectedInstance;
+        }
+
+        /// <summary>
+        /// Sequential layout keeps the field order for native calls: Size, QueryType, then the
+        /// inline name.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        public struct _VSBUS_QUERY_EX
+        {
+            public ulong Size;
+
+            public ulong QueryType;
+
+            /// <summary>
+            /// The port name is marshalled inline into a fixed 6-character field, matching
+            /// MAX_PORTNAME_LEN; longer names are truncated when marshalled.
+            /// </summary>
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 6)]
+            public string PortName;
+        }
+
+        public struct _SERIAL_HANDFLOW
+        {
+            private ulong ControlHandShake;
+
+            private ulong FlowReplace;
+
+            private long XonLimit;
+
+            private long XoffLimit;
+        }
+
+        public struct _SERIAL_LINE_CONTROL
+        {
+            private byte StopBits;
+
+            private byte Parity;
+
+            private byte WordLength;
+        }
+
+        public struct _VSERIAL_STATE
+        {
+            private ulong Opened;
+
+            private ulong StrictBaudrate;
+
+            private ulong Break;
+
+            private ulong Reserved;
+        }
+
+        public struct _VSERIAL_WIRING
+        {
+            private byte DTR;
+
+            private byte RTS;
+
+            private byte OUT1;
+
+            private byte OUT2;
+        }
+
+        public struct _PORT_INFORMATION_EX
+        {
+            private ulong NextOffset;
+
+            private ulong NameOffset;
+
+            private ulong Instance;
+
+            private ulong ConnectedInstance;
+
+            private uint Application;
+
+            private ulong OwnerPid;
+
+            private uint TxCount;
+
+            private uint RxCount;
+
+            private ulong Baudrate;
+
+            private _SERIAL_LINE_CONTROL LineControl;
+
+            private _VSERIAL_WIRING Wiring;
+
+            private _SERIAL_HANDFLOW HandFlow;
+
+            private _VSERIAL_STATE State;
+
+            private _ACCESS_LIST AccessList;
+        }
+
+        public struct _PROGRAM_ACCESS
+        {
+            private ushort[] Mask;
+
+            private long AccessState;
+        }
+
+        public struct _ACCESS_LIST
+        {
+            private uint Count;
+
+            private _PROGRAM_ACCESS[] list;
+        }
+    }
+}
