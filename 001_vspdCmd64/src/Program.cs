@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 
@@ -7,6 +8,9 @@ namespace vspdCmd64
     internal class Program
     {
         private const int MAX_PORTNAME_LEN = 6;
+
+        // Room for the ports that querybus asks for: one record and one name each.
+        private const int QUERY_OUT_BUFFER_SIZE = 4096;
 
         [DllImport("vspdctl64.dll", EntryPoint = "CreatePair")]
         public static extern bool CreatePair(string comName1, string comName2);
@@ -81,15 +85,55 @@ namespace vspdCmd64
                             }
                             _VSBUS_QUERY_EX query = new _VSBUS_QUERY_EX();
                             query.QueryType = 2uL;
+                            query.Size = (ulong)Marshal.SizeOf(query);
+                            IntPtr inBuffer = Marshal.AllocHGlobal((int)query.Size);
+                            IntPtr outBuffer = Marshal.AllocHGlobal(QUERY_OUT_BUFFER_SIZE);
+                            try
+                            {
+                                Marshal.StructureToPtr(query, inBuffer, false);
+                                if (!QueryBus(inBuffer, (long)query.Size, outBuffer, QUERY_OUT_BUFFER_SIZE))
+                                {
+                                    SaveRecord("##" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " failed to query bus!" + Environment.NewLine);
+                                    break;
+                                }
+                                // Records are chained by NextOffset; names and offsets count from
+                                // the start of the buffer, and NameOffset 0 marks an empty bus.
+                                List<_PORT_INFORMATION> ports = new List<_PORT_INFORMATION>();
+                                Dictionary<ulong, string> names = new Dictionary<ulong, string>();
+                                ulong offset = 0;
+                                do
+                                {
+                                    _PORT_INFORMATION port = (_PORT_INFORMATION)Marshal.PtrToStructure(new IntPtr(outBuffer.ToInt64() + (long)offset), typeof(_PORT_INFORMATION));
+                                    if (port.NameOffset == 0)
+                                    {
+                                        break;
+                                    }
+                                    ports.Add(port);
+                                    names[port.Instance] = Marshal.PtrToStringAnsi(new IntPtr(outBuffer.ToInt64() + (long)port.NameOffset));
+                                    offset = port.NextOffset;
+                                }
+                                while (offset != 0);
+                                if (ports.Count == 0)
+                                {
+                                    SaveRecord("##" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " no port on the bus!" + Environment.NewLine);
+                                }
+                                foreach (_PORT_INFORMATION port in ports)
+                                {
+                                    SaveRecord("##" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " port " + names[port.Instance] + " connected to " + names[port.ConnectedInstance] + Environment.NewLine);
+                                }
+                            }
+                            finally
+                            {
+                                Marshal.FreeHGlobal(inBuffer);
+                                Marshal.FreeHGlobal(outBuffer);
+                            }
                             break;
                         }
                 }
             }
             catch (Exception e)
             {
-                // This entry has no trailing newline, so the next record appended to the same
-                // day's file continues on the same line.
-                SaveRecord("##" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " err:" + e);
+                SaveRecord("##" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " err:" + e + Environment.NewLine);
             }
         }
 
@@ -108,9 +152,12 @@ namespace vspdCmd64
             StreamWriter streamWriter = null;
             try
             {
-                // ApplicationBase is joined with "log\\" by plain concatenation; if that folder
-                // does not exist the FileStream throws and the record is lost silently.
-                string path = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "log\\", $"{DateTime.Now:yyyyMMdd}.txt");
+                // ApplicationBase is joined with "log\\" by plain concatenation; the folder is made
+                // when it is missing.
+                string logDir = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "log\\";
+                if (!Directory.Exists(logDir))
+                    Directory.CreateDirectory(logDir);
+                string path = Path.Combine(logDir, $"{DateTime.Now:yyyyMMdd}.txt");
                 using (fileStream = new FileStream(path, FileMode.Append, FileAccess.Write))
                 {
                     using (streamWriter = new StreamWriter(fileStream))
@@ -135,13 +182,13 @@ namespace vspdCmd64
 
         public struct _PORT_INFORMATION
         {
-            private ulong NextOffset;
+            public ulong NextOffset;
 
-            private ulong NameOffset;
+            public ulong NameOffset;
 
-            private ulong Instance;
+            public ulong Instance;
 
-            private ulong ConnectedInstance;
+            public ulong ConnectedInstance;
         }
 
         /// <summary>
