@@ -157,6 +157,26 @@ namespace LHService{
 
         private void StartLHClient()
         {
+            if (!needStartLHClient)
+            {
+                return;
+            }
+            // The client sits beside config.ini; it runs on its own, so the service does not wait
+            // for it.
+            Process p = new Process();
+            p.StartInfo.FileName = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + @"..\..\LHClient.exe";
+            if (Environment.OSVersion.Version.Major >= 6)
+            {
+                p.StartInfo.Verb = "runas";
+            }
+            try
+            {
+                p.Start();
+            }
+            catch (Exception e)
+            {
+                MyUtils.SaveRecord("Start LHClient failed!err : " + e.Message);
+            }
         }
 
         #region 组件设计器生成的代码
