@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
+using System.Text;
 using LHService;
 using Xunit;
 
@@ -30,7 +31,7 @@ namespace Tests
         [Fact]
         public void UpdateIni_ThenSelectIni_KeepsEachTypeAndTheOtherKeys()
         {
-            File.WriteAllText(Ini, Shipped);
+            File.WriteAllText(Ini, Shipped.Replace("printerName=\n", "printerName=收银打印机\n"));
             Assert.Equal(true, MyUtils.SelectIni("Common", "supportLog", typeof(bool)));
             MyUtils.UpdateIni("Common", "tickInterval", -5);
             MyUtils.UpdateIni("Device", "printerBaudrate", 115200u);
@@ -43,6 +44,8 @@ namespace Tests
             Assert.Equal(Parity.Even, MyUtils.SelectIni("CaptureAmount", "serialPortParity", typeof(Parity)));
             Assert.Equal("COM9", MyUtils.SelectIni("CaptureAmount", "serialPortInName", typeof(string)));
             Assert.Equal("COM6", MyUtils.SelectIni("CaptureAmount", "herSerialPortName", typeof(string)));
+            Assert.Equal("收银打印机", MyUtils.SelectIni("Device", "printerName", typeof(string)));
+            Assert.StartsWith("[Common]", File.ReadAllText(Ini, Encoding.ASCII));
             Assert.True(MyUtils.CheckIni());
         }
 

@@ -67,10 +67,8 @@ namespace vspdCmd64
                         }
                         // Both names go to the driver as given; nothing here checks their form or
                         // length.
-                        CreatePair(args[1], args[2]);
-                        // The success line is written whether or not CreatePair returned true; its
-                        // result is not checked.
-                        SaveRecord("##" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " success to create " + args[1] + "," + args[2] + "!" + Environment.NewLine);
+                        bool created = CreatePair(args[1], args[2]);
+                        SaveRecord("##" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + (created ? " success" : " failed") + " to create " + args[1] + "," + args[2] + "!" + Environment.NewLine);
                         break;
                     case "deleteall":
                         // The result of DeleteAll is not checked and nothing is logged on this

@@ -17,7 +17,8 @@ namespace LHService
         /// is resolved the same way.
         /// </summary>
         private static string iniFileName = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + @"..\..\config.ini";
-        private static Encoding encoding = Encoding.ASCII;
+        // UTF-8 without a byte order mark, so non-ASCII values survive a read and rewrite.
+        private static Encoding encoding = new UTF8Encoding(false);
 
         /// <summary>
         /// strParity and parityStr must stay exact inverses; Str2ConfigType and Reflect2Str rely on
@@ -57,8 +58,6 @@ namespace LHService
             {
                 return false;
             }
-            // Reading as ASCII turns every non-ASCII byte into '?', and UpdateIni writes that
-            // back, so such values do not survive a round trip.
             IniData data = GetParser().ReadFile(iniFileName, encoding);
             // An absent key reads as null, so only absence fails the check; a key with an empty
             // value passes. All keys are checked and none is named in the result.

@@ -79,6 +79,7 @@ namespace LHService{
                     vsbsetupDir = Environment.OSVersion.Version.Major >= 6 ? AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "..\\vspd\\NT6\\" :
                         AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "..\\vspd\\NT5\\";
                 }
+                p.Close();
                 p = new Process();
                 p.StartInfo.WorkingDirectory = vsbsetupDir;
                 if (Environment.OSVersion.Version.Major >= 6)
@@ -99,6 +100,7 @@ namespace LHService{
             }
             else
             {
+                p.Close();
                 MyUtils.SaveRecord("Installed!");
             }
         }
