@@ -204,7 +204,7 @@ namespace vspdCmd64
             /// The port name is marshalled inline into a fixed 6-character field, matching
             /// MAX_PORTNAME_LEN; longer names are truncated when marshalled.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 6)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_PORTNAME_LEN)]
             public string PortName;
         }
 

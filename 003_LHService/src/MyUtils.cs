@@ -41,14 +41,14 @@ namespace LHService
 
         private static FileIniDataParser GetParser()
         {
-            IniDataParser cdp = new IniDataParser();
-            cdp.Configuration.AllowCreateSectionsOnFly = true;
-            cdp.Configuration.AllowDuplicateKeys = true;
-            cdp.Configuration.AllowDuplicateSections = true;
+            IniDataParser dataParser = new IniDataParser();
+            dataParser.Configuration.AllowCreateSectionsOnFly = true;
+            dataParser.Configuration.AllowDuplicateKeys = true;
+            dataParser.Configuration.AllowDuplicateSections = true;
             // Duplicate keys, duplicate sections and malformed lines do not stop parsing, so a
             // damaged file still loads and only the checked keys decide validity.
-            cdp.Configuration.SkipInvalidLines = true;
-            return new FileIniDataParser(cdp);
+            dataParser.Configuration.SkipInvalidLines = true;
+            return new FileIniDataParser(dataParser);
         }
 
         public static bool CheckIni()
