@@ -13,7 +13,7 @@ namespace Tests
     {
         // Where MyUtils reads config.ini: two folders above the running program's folder.
         static readonly string Ini = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + @"..\..\config.ini";
-        internal static readonly string Shipped = File.ReadAllText(Path.Combine(Run.Repo, "003_LHService", "config.ini"));
+        internal static readonly string Shipped = File.ReadAllText(Path.Combine(Run.Repo, "LHService", "config.ini"));
 
         public void Dispose() => File.Delete(Ini);
 

@@ -15,7 +15,7 @@ namespace Tests
         // mono-service catches SIGTERM only once OnStart has returned; then the stop runs OnStop.
         void StartAndStop(string words = "")
         {
-            Process service = Run.Start("bash", "003_LHService/start-service.sh " + root + " " + words, Run.Repo);
+            Process service = Run.Start("bash", "LHService/start-service.sh " + root + " " + words, Run.Repo);
             DateTime end = DateTime.Now.AddSeconds(60);
             while (!CatchesSigterm(service))
             {

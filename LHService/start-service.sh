@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Lays out LHService's install tree in RUN_DIR and runs the service there under mono-service in
 # the foreground until it is stopped (Ctrl-C or SIGTERM runs OnStop). Further words go to OnStart:
-#   003_LHService/start-service.sh RUN_DIR [--unstartLHClient]
+#   LHService/start-service.sh RUN_DIR [--unstartLHClient]
 # Why the tree has this shape: mono-service makes the working folder RUN_DIR/LHService the
 # service's ApplicationBase, with no trailing separator, so ApplicationBase + @"..\PhyDev\..."
 # names RUN_DIR/LHService..\PhyDev\...: the folder "LHService.." stands where Windows has the
@@ -16,11 +16,11 @@ root=$(cd "$1" && pwd)
 shift
 base="$root/LHService.."
 mkdir -p "$root/LHService" "$base/PhyDev/x64" "$base/vspd/vspdCmd"
-cp -r "$src/003_LHService/bin/Debug/net48/." "$root/LHService/"
-[ -f "$root/config.ini" ] || cp "$src/003_LHService/config.ini" "$root/"
+cp -r "$src/LHService/bin/Debug/net48/." "$root/LHService/"
+[ -f "$root/config.ini" ] || cp "$src/LHService/config.ini" "$root/"
 cp "$src/stubs/LHClient.exe" "$root/"
 cp "$src/stubs/devcon.exe" "$base/PhyDev/x64/"
-cp "$src/001_vspdCmd64/bin/Debug/net48/vspdCmd64.exe" "$src/stubs/bin/vspdctl64.dll" "$base/vspd/vspdCmd/"
+cp "$src/vspdCmd64/bin/Debug/net48/vspdCmd64.exe" "$src/stubs/bin/vspdctl64.dll" "$base/vspd/vspdCmd/"
 for nt in NT6x64 NT5x64; do
     mkdir -p "$base/vspd/$nt"
     cp "$src/stubs/vsbsetup.exe" "$base/vspd/$nt/"
